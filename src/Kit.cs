@@ -34,7 +34,7 @@ namespace Mannequin
             standard = Shader.Find("Standard");
         }
 
-        public static Material Mat(string name, float gloss, float metal, Color emission, float alpha = 1f)
+        public static Material Mat(string name, float gloss, float metal = 0f, Color emission = default, float alpha = 1f)
         {
             bool transparent = alpha < 0.999f;
             // Fading relies on Standard's blend keywords, so transparent materials use Standard
@@ -115,7 +115,7 @@ namespace Mannequin
         }
 
         /// <summary>Rig and its part transforms, pivots in ModelLayout order</summary>
-        public static Dictionary<string, Transform> Build(Transform model, Dictionary<string, Part> parts, Dictionary<string, Part> detached /* optional out */)
+        public static Dictionary<string, Transform> Build(Transform model, Dictionary<string, Part> parts, Dictionary<string, Part> detached = null /* optional out */)
         {
             var t = new Dictionary<string, Transform>();
             for (int i = 0; i < ModelLayout.Parts.Length; i++)
