@@ -701,6 +701,7 @@ namespace Mannequin
         {
             if (erb) lastVisPos = erb.transform.position;
             SetBroken(0);
+            Snd.Play(Sounds.Spawn, erb.transform.position, 1f, 1f);
             if (!U.Master) return;
             // Debug spawns pass exact coordinates; keep them instead of re-rolling the position.
             bool exact = Time.time < SkipTeleportUntil; if (exact) SkipTeleportUntil = 0f;

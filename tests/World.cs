@@ -52,5 +52,9 @@ namespace Mannequin.Tests
 
         protected static Plugin Load() => Host.Boot();
         protected static PlayerAvatar Level() => Host.StartLevel();
+        protected static void Run(float seconds) => Engine.Run(seconds);
+        protected static MannequinAI Mannequin => MannequinAI.Existing();
+        protected static Transform Body(MannequinAI ai) => ai.transform.parent.Find("Rigidbody");
+        protected static int Count(string text, string part) => text.Split(part).Length - 1;
     }
 }
