@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Example;
 using HarmonyLib;
 using Mannequin;
@@ -55,6 +56,34 @@ namespace Mannequin.Tests
         protected static void Run(float seconds) => Engine.Run(seconds);
         protected static MannequinAI Mannequin => MannequinAI.Existing();
         protected static Transform Body(MannequinAI ai) => ai.transform.parent.Find("Rigidbody");
+        protected static Transform Joint(MannequinAI ai, string name) => ai.transform.parent.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
+
+        // Spawned by REPOLib at an exact spot, as the plug-in's debug key does.
+        protected static MannequinAI Spawn(Vector3 at)
+        {
+            MannequinAI.SkipTeleportUntil = Time.time + 5f;
+            var parent = REPOLib.Modules.Enemies.SpawnEnemy(Plugin.Setup, at, Quaternion.identity, false)[0];
+            return parent.GetComponentInChildren<MannequinAI>();
+        }
+
+        protected static void Stand(PlayerAvatar p, Vector3 at, Vector3 facing)
+        {
+            p.transform.position = at;
+            p.transform.rotation = Quaternion.LookRotation(facing);
+        }
+
+        protected static object Call(object target, string method, params object[] args) =>
+            target.GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(target, args);
+
+        protected static void Set(object target, string field, object value) =>
+            target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(target, value);
+
+        protected static void RunUntil(Func<bool> done, float max = 10f)
+        {
+            for (float t = 0f; t < max && !done(); t += 1f / 60f) Engine.Frame();
+            Assert.True(done());
+        }
+
         protected static int Count(string text, string part) => text.Split(part).Length - 1;
     }
 }

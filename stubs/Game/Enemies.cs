@@ -189,11 +189,12 @@ public class EnemyRigidbody : MonoBehaviour
     }
 }
 
-// The enemy's nav agent: stands BaseOffset above the floor and walks straight to its destination.
+// The enemy's nav agent: stands BaseOffset above the floor and walks straight to its destination,
+// stopping short of it by stoppingDistance (a body can't walk into the player it goes for).
 public class EnemyNavMeshAgent : MonoBehaviour
 {
     public const float BaseOffset = 0.5f;
-    public float DefaultSpeed = 2f;
+    public float DefaultSpeed = 2f, stoppingDistance = 0.6f;
     public Vector3 AgentVelocity { get; private set; }
     private Vector3 destination;
     private bool hasPath;
@@ -219,8 +220,8 @@ public class EnemyNavMeshAgent : MonoBehaviour
         var here = transform.position;
         var to = destination + Vector3.up * BaseOffset - here;
         to.y = 0f;
-        float v = Time.time < speedUntil ? speed : DefaultSpeed, step = v * Time.deltaTime;
-        if (to.magnitude <= step) { here += to; hasPath = false; }
+        float v = Time.time < speedUntil ? speed : DefaultSpeed, step = v * Time.deltaTime, left = to.magnitude - stoppingDistance;
+        if (left <= step) { here += to.normalized * Mathf.Max(0f, left); hasPath = false; }
         else here += to.normalized * step;
         if (NavMesh.SamplePosition(here, out var floor, 2f, NavMesh.AllAreas)) here.y = floor.position.y + BaseOffset;
         AgentVelocity = Time.deltaTime > 0f ? (here - transform.position) / Time.deltaTime : Vector3.zero;
