@@ -40,7 +40,11 @@ namespace Mannequin.Tests
             var ai = Hunter("", new Vector3(0f, 0f, -6f));
             Run(2.1f);
             Assert.Contains("[Mannequin] Hunting Host", Log);
-            Run(2.5f);
+            RunUntil(() => ai.state == MannequinAI.State.Strike);
+            var arm = Joint(ai, "upperarm_l").localRotation;
+            Run(0.2f);
+            Assert.True(Quaternion.Angle(arm, Joint(ai, "upperarm_l").localRotation) > 45f);
+            Run(0.3f);
 
             Assert.Contains("[Mannequin] Hunt -> Strike", Log);
             Assert.Contains("[Mannequin] Hit Host (70).", Log);
@@ -161,6 +165,90 @@ namespace Mannequin.Tests
 
             Assert.False((bool)Call(a, "YieldToOther"));
             Assert.True((bool)Call(b, "YieldToOther"));
+        }
+    
+        [Fact]
+        public void A_hidden_prey_is_followed_to_its_last_spot_then_it_turns_bored_and_hunts_again()
+        {
+            var ai = Hunter("[Mannequin]\nLoseSightTime = 1\nSearchTime = 2\nBoredTime = 3\n", new Vector3(0f, 0f, -10f));
+            Run(2.1f);
+            Assert.Contains("[Mannequin] Hunting Host", Log);
+            player.isCrawling = true;
+            Stand(player, new Vector3(0f, 0f, 15f), Vector3.forward);
+            RunUntil(() => ai.state == MannequinAI.State.Bored);
+
+            Assert.Contains("[Mannequin] Lost Host (hidden): loses interest.", Log);
+            var lost = Body(ai).position;
+            Assert.True(lost.z > -2f);
+            Run(2f);
+            Assert.True(Vector3.Distance(lost, Body(ai).position) > 2f);
+            RunUntil(() => ai.state == MannequinAI.State.Hunt, 2f);
+            Assert.Contains("[Mannequin] Bored -> Hunt", Log);
+        }
+
+        [Fact]
+        public void Focus_time_caps_a_hunt_in_plain_view_and_an_unreachable_prey_bores_it()
+        {
+            var ai = Hunter("[Mannequin]\nFocusTime = 5\n", new Vector3(0f, 0f, 10f));
+            Run(2.1f);
+            Assert.Contains("[Mannequin] Hunting Host", Log);
+            Run(4.5f);
+            Assert.Equal(MannequinAI.State.Hunt, ai.state);
+            Run(0.6f);
+            Assert.Equal(MannequinAI.State.Bored, ai.state);
+
+            Fresh();
+            ai = Hunter("", new Vector3(0f, 0f, -6f));
+            Stand(player, new Vector3(0f, 3f, 0f), Vector3.forward);
+            Run(2.1f);
+            RunUntil(() => ai.state == MannequinAI.State.Bored, 8f);
+            Assert.Contains("[Mannequin] Can't reach Host: loses interest.", Log);
+            Assert.Equal(100, player.playerHealth.health);
+        }
+
+        [Fact]
+        public void Tipped_over_for_two_and_a_half_seconds_it_stands_up()
+        {
+            var ai = Hunter("", new Vector3(0f, 0f, 10f));
+            Run(1f);
+            var body = Body(ai);
+            var erb = body.GetComponent<EnemyRigidbody>();
+            erb.DisableFollowPosition(10f, 1f);
+            erb.DisableFollowRotation(10f, 1f);
+            body.rotation = Quaternion.Euler(80f, 30f, 0f);
+            var at = body.position;
+            Run(2.4f);
+            Assert.True(Vector3.Dot(body.up, Vector3.up) < 0.8f);
+            Run(0.2f);
+
+            Assert.True(Vector3.Dot(body.up, Vector3.up) > 0.999f);
+            Assert.Equal(30f, body.rotation.eulerAngles.y, 1);
+            Assert.Equal(at.y + 0.3f, body.position.y, 3);
+        }
+
+        [Fact]
+        public void Walking_animates_the_joints_with_creaks_and_steps_and_stopping_winds_down()
+        {
+            var ai = Hunter("", new Vector3(0f, 0f, -12f));
+            Run(2.5f);
+            var thigh = Joint(ai, "thigh_l");
+            var before = thigh.localRotation;
+            Run(0.3f);
+            Assert.True(Quaternion.Angle(before, thigh.localRotation) > 1f);
+            Assert.Contains(Sound.Played, p => p.sound == Sounds.Creak);
+            Assert.Contains(Sound.Played, p => p.sound == Sounds.Step);
+
+            Stand(player, Vector3.zero, Vector3.back);
+            Run(0.3f);
+            Assert.Contains(Sound.Played, p => p.sound == Sounds.Freeze);
+            var held = thigh.localRotation;
+            Run(1f);
+            Assert.Equal(held, thigh.localRotation);
+
+            ai.GetComponent<EnemyHealth>().Hurt(10, Vector3.forward);
+            Assert.Contains(Sound.Played, p => p.sound == Sounds.Hurt);
+            Assert.Equal(0.25f, Sounds.Creak.Sounds[0].length, 4);
+            Assert.Equal(4, Sounds.Creak.Sounds.Length);
         }
     }
 }

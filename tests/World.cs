@@ -24,6 +24,13 @@ namespace Mannequin.Tests
 
         protected World()
         {
+            Fresh();
+            Console.SetOut(log);
+        }
+
+        // An empty scene and the host's defaults.
+        protected static void Fresh()
+        {
             Engine.Reset();
             NavMesh.Clear();
             Sound.Played.Clear();
@@ -34,7 +41,6 @@ namespace Mannequin.Tests
             GameAssets.Missing.Clear();
             new Harmony(Plugin.GUID).UnpatchAll(Plugin.GUID);
             if (File.Exists(ConfigFile)) File.Delete(ConfigFile);
-            Console.SetOut(log);
         }
 
         public void Dispose()

@@ -158,7 +158,8 @@ public class EnemyHealth : MonoBehaviour
     }
 }
 
-// The enemy's body: it follows the nav agent, unless grabbed or held off for a while.
+// The enemy's body: it follows the nav agent every frame (as an interpolated rigidbody shows),
+// unless grabbed or held off for a while.
 public class EnemyRigidbody : MonoBehaviour
 {
     public Rigidbody rb;
@@ -180,7 +181,7 @@ public class EnemyRigidbody : MonoBehaviour
     public void DisableFollowPosition(float time, float resetSpeed) => noPositionUntil = Time.time + time;
     public void DisableFollowRotation(float time, float resetSpeed) => noRotationUntil = Time.time + time;
 
-    private void FixedUpdate()
+    private void Update()
     {
         if (!enemy || (physGrabObject && physGrabObject.playerGrabbing.Count > 0)) return;
         var agent = enemy.NavMeshAgent.transform;
