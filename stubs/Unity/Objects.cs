@@ -307,6 +307,9 @@ namespace UnityEngine
             Input.Clear();
         }
 
+        // The scene's live objects of that name.
+        public static GameObject[] Find(string name) => All.FindAll(g => g && g.name == name).ToArray();
+
         internal static void Later(float t, Action act) => timers.Add((Time.time + t, act));
 
         private static List<MonoBehaviour> Live()
