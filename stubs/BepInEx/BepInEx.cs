@@ -25,8 +25,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public string DependencyGUID { get; }
-        public BepInDependency(string guid) { DependencyGUID = guid; }
+        public BepInDependency(string guid) { }
     }
 
     public static class Paths
@@ -90,8 +89,7 @@ namespace BepInEx.Configuration
     {
         private T value;
         public ConfigDescription Description { get; }
-        public T DefaultValue { get; }
-        internal ConfigEntry(T defaultValue, ConfigDescription description) { Description = description; DefaultValue = defaultValue; Value = defaultValue; }
+        internal ConfigEntry(T defaultValue, ConfigDescription description) { Description = description; Value = defaultValue; }
         public T Value
         {
             get => value;
@@ -102,11 +100,8 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         private readonly Dictionary<(string, string), string> saved = new Dictionary<(string, string), string>();
-        public string ConfigFilePath { get; }
-
         public ConfigFile(string path, bool saveOnInit)
         {
-            ConfigFilePath = path;
             if (!File.Exists(path)) return;
             string section = "";
             foreach (var raw in File.ReadAllLines(path))

@@ -18,7 +18,6 @@ public class GrabForce : ScriptableObject { public float amount; }
 public class PrefabRef
 {
     public GameObject Prefab;
-    public string PrefabName => Prefab ? Prefab.name : "";
 }
 
 public class EnemySetup : ScriptableObject

@@ -10,7 +10,6 @@ namespace UnityEngine
     {
         public static float time, deltaTime, unscaledTime;
         public static float fixedDeltaTime = 0.02f;
-        public static int frameCount;
     }
 
     public enum KeyCode
@@ -34,7 +33,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
         public static void LogException(Exception e) => Console.WriteLine("Exception: " + e);
     }
 
@@ -128,7 +126,6 @@ namespace UnityEngine
         public void SetOverrideTag(string tag, string v) => values["tag:" + tag] = v;
         public void EnableKeyword(string k) => keywords.Add(k);
         public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
     }
 
     public class Mesh : Object
@@ -148,7 +145,6 @@ namespace UnityEngine
             foreach (int i in indices) if (i < 0 || i >= vertices.Length) throw new ArgumentException("Triangle index out of range: " + i);
             triangles[submesh] = indices;
         }
-        public int[] GetTriangles(int submesh) => triangles[submesh];
         // Bounds and tangents only matter to a renderer, and none runs here.
         public void RecalculateBounds() { }
         public void RecalculateTangents() { }
@@ -180,7 +176,6 @@ namespace UnityEngine
             Array.Copy(values, 0, data, offsetSamples * channels, Math.Min(values.Length, data.Length - offsetSamples * channels));
             return true;
         }
-        public bool GetData(float[] into, int offsetSamples) { Array.Copy(data, offsetSamples * channels, into, 0, Math.Min(into.Length, data.Length - offsetSamples * channels)); return true; }
     }
 
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }

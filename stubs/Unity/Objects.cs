@@ -52,7 +52,6 @@ namespace UnityEngine
         internal readonly bool asset;
         private bool active = true;
         public int layer;
-        public string tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name)
@@ -88,7 +87,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() { foreach (var c in components) if (c is T t && !c.destroyed) return t; return default; }
-        public Component GetComponent(Type type) { foreach (var c in components) if (type.IsInstanceOfType(c) && !c.destroyed) return c; return null; }
         public T[] GetComponents<T>() { var r = new List<T>(); foreach (var c in components) if (c is T t && !c.destroyed) r.Add(t); return r.ToArray(); }
         public T GetComponentInChildren<T>(bool includeInactive = false) { var r = GetComponentsInChildren<T>(includeInactive); return r.Length > 0 ? r[0] : default; }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -128,9 +126,7 @@ namespace UnityEngine
         public GameObject gameObject => owner;
         public Transform transform => owner.transform;
         public override string name { get => owner.name; set => owner.name = value; }
-        public string tag => owner.tag;
         public T GetComponent<T>() => owner.GetComponent<T>();
-        public Component GetComponent(Type type) => owner.GetComponent(type);
         public T[] GetComponents<T>() => owner.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
@@ -180,7 +176,6 @@ namespace UnityEngine
             Engine.Advance(this, c);
             return c;
         }
-        public void StopAllCoroutines() => routines.Clear();
     }
 
     public class Transform : Component, IEnumerable
@@ -194,8 +189,6 @@ namespace UnityEngine
         public Quaternion localRotation { get => localRot; set => localRot = value; }
         public Vector3 localScale { get => localScl; set => localScl = value; }
         public Transform parent { get => parentT; set => SetParent(value, true); }
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public Vector3 TransformPoint(Vector3 p)
@@ -221,11 +214,8 @@ namespace UnityEngine
             get => parentT == null ? localRot : parentT.rotation * localRot;
             set => localRot = parentT == null ? value : Quaternion.Inverse(parentT.rotation) * value;
         }
-        public Vector3 lossyScale => parentT == null ? localScl : Vector3.Scale(parentT.lossyScale, localScl);
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public void SetParent(Transform p) => SetParent(p, true);
@@ -274,7 +264,6 @@ namespace UnityEngine
             Time.deltaTime = dt;
             Time.time += dt;
             Time.unscaledTime += dt;
-            Time.frameCount++;
             Input.NextFrame();
             fixedLeft += dt;
             while (fixedLeft >= Time.fixedDeltaTime)
@@ -428,7 +417,7 @@ namespace UnityEngine
 
         private static GameObject CopyTree(GameObject src, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(src.name) { layer = src.layer, tag = src.tag };
+            var go = new GameObject(src.name) { layer = src.layer };
             go.SetActiveQuiet(src.activeSelf);
             map[src] = go;
             var t = go.transform;

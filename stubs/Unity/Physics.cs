@@ -104,9 +104,8 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public float mass = 1f;
-        public bool isKinematic, useGravity = true;
+        public bool isKinematic;
         public Vector3 linearVelocity, angularVelocity;
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public void MovePosition(Vector3 p) => transform.position = p;
