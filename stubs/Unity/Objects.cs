@@ -459,8 +459,8 @@ namespace UnityEngine
                             if (copy.GetValue(i) is Object e && map.TryGetValue(e, out var me)) copy.SetValue(me, i);
                         f.SetValue(to, copy);
                     }
-                    else if (f.FieldType.IsValueType || f.FieldType == typeof(string) || v is null && !f.FieldType.IsClass) f.SetValue(to, v);
-                    else if (v is null && typeof(Object).IsAssignableFrom(f.FieldType)) f.SetValue(to, null);
+                    else if (f.FieldType.IsValueType || f.FieldType == typeof(string)
+                        || v is null && (f.FieldType.IsInterface || typeof(Object).IsAssignableFrom(f.FieldType))) f.SetValue(to, v);
                 }
         }
     }
