@@ -20,14 +20,6 @@ namespace Mannequin.Tests
             return ai;
         }
 
-        private static Collider Prop(float mass, string name = "Crate")
-        {
-            var go = new GameObject(name) { layer = LayerMask.NameToLayer("PhysGrabObject") };
-            go.AddComponent<Rigidbody>().mass = mass;
-            go.AddComponent<PhysGrabObject>();
-            return go.AddComponent<BoxCollider>();
-        }
-
         private static void Hit(MannequinAI ai, Collider by, float speed) =>
             Body(ai).gameObject.SendMessage("OnCollisionEnter", new Collision(by, Vector3.forward * speed, Body(ai).position));
 

@@ -21,13 +21,8 @@ namespace Mannequin.Tests
             return Spawn(new Vector3(0f, 0f, -8f));
         }
 
-        private static void Slam(MannequinAI ai)
-        {
-            var prop = new GameObject("Crate") { layer = LayerMask.NameToLayer("PhysGrabObject") };
-            prop.AddComponent<Rigidbody>().mass = 3f;
-            prop.AddComponent<PhysGrabObject>();
-            Body(ai).gameObject.SendMessage("OnCollisionEnter", new Collision(prop.AddComponent<BoxCollider>(), Vector3.forward * 5f));
-        }
+        private static void Slam(MannequinAI ai) =>
+            Body(ai).gameObject.SendMessage("OnCollisionEnter", new Collision(Prop(3f), Vector3.forward * 5f));
 
         private static void Deliver(MannequinAI to, string method, params object[] args) =>
             PhotonNetwork.Receive(to.GetComponent<PhotonView>(), method, args, HostPeer);

@@ -72,6 +72,15 @@ namespace Mannequin.Tests
             return parent.GetComponentInChildren<MannequinAI>();
         }
 
+        // A grabbable prop that can hit the Mannequin.
+        protected static Collider Prop(float mass, string name = "Crate")
+        {
+            var go = new GameObject(name) { layer = LayerMask.NameToLayer("PhysGrabObject") };
+            go.AddComponent<Rigidbody>().mass = mass;
+            go.AddComponent<PhysGrabObject>();
+            return go.AddComponent<BoxCollider>();
+        }
+
         protected static void Stand(PlayerAvatar p, Vector3 at, Vector3 facing)
         {
             p.transform.position = at;

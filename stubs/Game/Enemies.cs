@@ -126,7 +126,6 @@ public class Enemy : MonoBehaviour
     public void EnemyTeleported(Vector3 position)
     {
         NavMeshAgent.Warp(position);
-        transform.position = NavMeshAgent.transform.position;
         if (Rigidbody) Rigidbody.transform.position = NavMeshAgent.transform.position;
     }
 }

@@ -19,7 +19,7 @@ public static class SemiFunc
     public static int EnemyGetIndex(Enemy enemy) => EnemyDirector.instance && enemy ? EnemyDirector.instance.enemiesSpawned.IndexOf(enemy.EnemyParent) : -1;
     public static bool MasterOnlyRPC(PhotonMessageInfo info) => !IsMultiplayer() || info.Sender != null && info.Sender.IsMasterClient;
 
-    // The game's own spawn: a random level point outside the truck, as far as it can from players.
+    // The game's own spawn: the level point outside the truck that is farthest from the players.
     public static bool EnemySpawn(Enemy enemy)
     {
         var points = LevelGenerator.Instance ? LevelGenerator.Instance.LevelPathPoints.FindAll(p => p && !p.Truck) : null;

@@ -30,7 +30,6 @@ namespace UnityEngine
         public override string ToString() => name;
 
         public static void Destroy(Object o) => DestroyImmediate(o);
-        public static void Destroy(Object o, float t) { if (t <= 0f) DestroyImmediate(o); else Engine.Later(t, () => DestroyImmediate(o)); }
         public static void DestroyImmediate(Object o)
         {
             if (!o) return;
@@ -248,7 +247,6 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> All = new List<GameObject>();
         internal static bool BuildingAssets;
-        private static readonly List<(float at, Action act)> timers = new List<(float, Action)>();
         private static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
         private static float fixedLeft;
 
@@ -278,7 +276,6 @@ namespace UnityEngine
             foreach (var b in Live())
                 foreach (var c in b.routines.ToArray())
                     if (b.isActiveAndEnabled && Time.time >= c.resumeAt) Advance(b, c);
-            foreach (var (at, act) in timers.ToArray()) if (Time.time >= at) { timers.Remove((at, act)); act(); }
             foreach (var b in Live()) if (b.isActiveAndEnabled) Call(b, "LateUpdate");
         }
 
@@ -292,14 +289,11 @@ namespace UnityEngine
         {
             foreach (var go in All.ToArray()) if (go && go.transform.parent == null) Object.DestroyImmediate(go);
             All.Clear();
-            timers.Clear();
             Input.Clear();
         }
 
         // The scene's live objects of that name.
         public static GameObject[] Find(string name) => All.FindAll(g => g && g.name == name).ToArray();
-
-        internal static void Later(float t, Action act) => timers.Add((Time.time + t, act));
 
         private static List<MonoBehaviour> Live()
         {
