@@ -32,7 +32,7 @@ namespace Mannequin
             }
             var pgo = rb.GetComponent<PhysGrabObject>();
             // Only grabbable props count, never players or enemies.
-            if (pgo == null || rb.GetComponent<PlayerAvatar>() || rb.GetComponentInParent<Enemy>()) return;
+            if (pgo == null || rb.GetComponent<PlayerAvatar>() || rb.GetComponentInParent<EnemyParent>()) return;
             float v = c.relativeVelocity.magnitude;
             // Both thresholds must pass: a 3 kg prop at 5 m/s counts, a 1.5 kg prop does not.
             if (rb.mass < MinMass || v < MinSpeed) return;

@@ -647,16 +647,15 @@ namespace Mannequin
 
         void SetBroken(int n)
         {
-            // A count above three arrives as three, so 'broken' on the receiving side never
-            // exceeds the limb list.
-            n = Mathf.Clamp(n, 0, LimbOrder.Length);
+            // Only the limbs that drop are bounded by the limb list; the count itself is kept.
+            int drop = Mathf.Clamp(n, 0, LimbOrder.Length);
             for (int i = 0; i < LimbOrder.Length; i++)
             {
                 if (!J.TryGetValue(LimbOrder[i], out Transform tr)) continue;
                 // Limbs drop only up to the smaller of the synced count, the limb list and the
                 // configured hits to break. With two hits needed, the head never comes off,
                 // because the second hit kills it.
-                bool off = i < n && i < Plugin.CfgHitsToBreak.Value;
+                bool off = i < drop && i < Plugin.CfgHitsToBreak.Value;
                 // Only a limb that is still showing gets dropped, so a repeated sync or event
                 // never spawns a second copy.
                 if (off && tr.gameObject.activeSelf) DropLimb(tr);
@@ -701,7 +700,6 @@ namespace Mannequin
         {
             if (erb) lastVisPos = erb.transform.position;
             SetBroken(0);
-            Snd.Play(Sounds.Spawn, erb.transform.position, 1f, 1f);
             if (!U.Master) return;
             // Debug spawns pass exact coordinates; keep them instead of re-rolling the position.
             bool exact = Time.time < SkipTeleportUntil; if (exact) SkipTeleportUntil = 0f;
@@ -711,6 +709,7 @@ namespace Mannequin
             target = null;
             broken = 0;
             boredNext = false;
+            Snd.Play(Sounds.Spawn, erb.transform.position, 1f, 1f);
             Plugin.Log.LogInfo("[Mannequin] Spawned at " + erb.transform.position);
             // SetState would do nothing here, because the state is unchanged.
             if (state == State.Spawn)
@@ -732,7 +731,8 @@ namespace Mannequin
             if (ep && !ep.Spawned) { SkipTeleportUntil = Time.time + 5f; ep.Spawn(); }
             enemy.EnemyTeleported(pos);
             target = null;
-            SetState(State.Spawn);
+            ApplyState(State.Spawn);
+            SyncState();
         }
 
         void OnHurt() { Snd.Play(Sounds.Hurt, erb.transform.position, 0.8f, 1f); }

@@ -52,6 +52,20 @@ namespace Mannequin.Tests
         }
 
         [Fact]
+        public void With_five_hits_to_break_three_limbs_drop_and_the_fifth_hit_kills()
+        {
+            var ai = Standing("[Counterplay]\nHeavyHitsToBreak = 5\n");
+            var crate = Prop(3f);
+            for (int i = 1; i <= 4; i++) { Hit(ai, crate, 5f); Run(0.7f); Assert.Contains(i + "/5.", Log); }
+            Assert.False(Shown(ai, "head"));
+            Assert.Equal(3, Pieces());
+            Assert.False(ai.GetComponent<EnemyHealth>().dead);
+            Hit(ai, crate, 5f);
+            Assert.Contains("5/5.", Log);
+            Assert.True(ai.GetComponent<EnemyHealth>().dead);
+        }
+
+        [Fact]
         public void Light_slow_players_and_enemies_do_nothing_and_hits_count_once_and_not_in_spawn()
         {
             var ai = Standing();
@@ -60,9 +74,9 @@ namespace Mannequin.Tests
             var avatar = Prop(80f, "Player body");
             avatar.gameObject.AddComponent<PlayerAvatar>();
             Hit(ai, avatar, 10f);
-            var other = Prop(10f, "Enemy body");
-            other.gameObject.AddComponent<Enemy>();
-            Hit(ai, other, 10f);
+            var other = Body(Spawn(new Vector3(0f, 0f, 20f)));
+            other.GetComponent<Rigidbody>().mass = 5f;
+            Hit(ai, other.GetComponentInChildren<Collider>(), 10f);
             Assert.DoesNotContain("Heavy hit", Log);
 
             Hit(ai, Prop(3f), 5f);

@@ -54,6 +54,16 @@ namespace Mannequin.Tests
             Assert.Contains(Sound.Played, p => p.sound == Sounds.Blow);
             Run(1f);
             Assert.Contains("[Mannequin] Strike -> Bored", Log);
+
+            Fresh();
+            int earlier = Log.Length;
+            ai = Hunter("[Attack]\nDamage = 100\n[Mannequin]\nBoredAfterHit = false\n", new Vector3(0f, 0f, -6f));
+            var guest = Example.Host.AddPlayer("Guest", new Vector3(3f, 0f, -12f), false);
+            Stand(guest, guest.transform.position, Vector3.back);
+            RunUntil(() => player.deadSet);
+            RunUntil(() => Log.Contains("[Mannequin] Hunting Guest"), 2f);
+            Assert.Equal(1, Count(Log.Substring(earlier), "[Mannequin] Hit Host"));
+            Assert.Equal(MannequinAI.State.Hunt, ai.state);
         }
     
         [Fact]
@@ -198,6 +208,7 @@ namespace Mannequin.Tests
             Assert.Equal(MannequinAI.State.Bored, ai.state);
 
             Fresh();
+            int earlier = Log.Length;
             ai = Hunter("", new Vector3(0f, 0f, -6f));
             Stand(player, new Vector3(0f, 3f, 0f), Vector3.forward);
             Run(2.1f);

@@ -58,13 +58,16 @@ namespace Mannequin.Tests
             Assert.True(Vector3.Dot(ai.GetComponentInParent<EnemyParent>().transform.forward, Vector3.back) > 0.99f);
 
             player.transform.position = new Vector3(10f, 0f, 0f);
-            Run(3f);
+            Run(0.9f);
             Input.Press(KeyCode.F4);
             Run(0.1f);
             Assert.Contains("[Debug] Mannequin brought to (10.00, 0.10, 4.00).", Log);
             Assert.Same(ai, Mannequin);
-            Assert.Equal(MannequinAI.State.Spawn, ai.state);
             Assert.True(Vector3.Distance(Body(ai).position, new Vector3(10f, 0.5f, 4f)) < 0.01f);
+            Run(1.8f);
+            Assert.Equal(MannequinAI.State.Spawn, ai.state);
+            Run(0.2f);
+            Assert.Contains("[Mannequin] Spawn -> Hunt", Log);
         }
 
         [Fact]
@@ -103,8 +106,7 @@ namespace Mannequin.Tests
             Load();
             var player = Level();
             var ai = Mannequin;
-            Assert.Contains(Sound.Played, p => p.sound == Sounds.Spawn);
-            Assert.Contains("[Mannequin] Spawned at", Log);
+            Assert.Contains("[Mannequin] Spawned at " + Sound.Played.Single(p => p.sound == Sounds.Spawn).position, Log);
             Assert.True(Vector3.Distance(Body(ai).position, player.transform.position) >= 15f);
             Run(1.9f);
             Assert.Equal(MannequinAI.State.Spawn, ai.state);

@@ -103,7 +103,12 @@ public class LevelGenerator : MonoBehaviour
 public class PlayerHealth : MonoBehaviour
 {
     public int health = 100;
-    public void HurtOther(int damage, Vector3 hurtPosition, bool savingGrace, int enemyIndex) => health = Math.Max(0, health - damage);
+    // A player whose health reaches 0 dies.
+    public void HurtOther(int damage, Vector3 hurtPosition, bool savingGrace, int enemyIndex)
+    {
+        health = Math.Max(0, health - damage);
+        if (health == 0) GetComponent<PlayerAvatar>().deadSet = true;
+    }
 }
 
 public class PlayerTumble : MonoBehaviour
