@@ -647,15 +647,13 @@ namespace Mannequin
 
         void SetBroken(int n)
         {
-            // Only the limbs that drop are bounded by the limb list; the count itself is kept.
-            int drop = Mathf.Clamp(n, 0, LimbOrder.Length);
             for (int i = 0; i < LimbOrder.Length; i++)
             {
                 if (!J.TryGetValue(LimbOrder[i], out Transform tr)) continue;
                 // Limbs drop only up to the smaller of the synced count, the limb list and the
                 // configured hits to break. With two hits needed, the head never comes off,
                 // because the second hit kills it.
-                bool off = i < drop && i < Plugin.CfgHitsToBreak.Value;
+                bool off = i < n && i < Plugin.CfgHitsToBreak.Value;
                 // Only a limb that is still showing gets dropped, so a repeated sync or event
                 // never spawns a second copy.
                 if (off && tr.gameObject.activeSelf) DropLimb(tr);
