@@ -126,6 +126,7 @@ public class Plugin : BaseUnityPlugin
         catch (Exception e)
         {
             Log.LogError("Failed to build/register the Mannequin: " + e);
+            Setup = null;
         }
     }
 
@@ -157,7 +158,7 @@ public class Plugin : BaseUnityPlugin
         content.hideFlags = HideFlags.DontUnloadUnusedAsset;
         // These private fields are set by reflection, so the names must match REPOLib's
         // EnemyContent; if one is renamed the lookup fails, the exception is caught in Awake, and
-        // Setup stays half-built with nothing registered.
+        // Setup is cleared with nothing registered.
         AccessTools.Field(typeof(EnemyContent), "_setup").SetValue(content, Setup);
         AccessTools.Field(typeof(EnemyContent), "_spawnObjects").SetValue(content, new List<GameObject> { Prefab });
         Enemies.RegisterEnemy(content);
