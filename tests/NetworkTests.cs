@@ -57,7 +57,7 @@ namespace Mannequin.Tests
         }
 
         [Fact]
-        public void A_client_drops_each_limb_once_clamps_the_count_and_ignores_other_senders()
+        public void A_client_drops_each_limb_once_and_no_more_than_three_and_ignores_other_senders()
         {
             var ai = Multiplayer();
             PhotonNetwork.IsMasterClient = false;
