@@ -27,7 +27,7 @@ namespace Mannequin
         EnemyHealth health;
         EnemyRigidbody erb;
         Transform visuals, model, particles;
-        readonly Dictionary<string, Transform> J = new Dictionary<string, Transform>();
+        readonly Dictionary<string, Transform> joints = new Dictionary<string, Transform>();
         int losMask;
         bool ready, stateImpulse = true;
         /// <summary>
@@ -53,7 +53,7 @@ namespace Mannequin
         Vector3 lastKnown;
         PlayerAvatar tracked;
 
-        float t;
+        float age;
         readonly Dictionary<string, Vector3> pose = new Dictionary<string, Vector3>();
         float walkPhase, bodySpeed, movingTime, creakTimer, lastStepSin;
         float headTilt, headTiltWant, reach, reachWant;
@@ -82,7 +82,7 @@ namespace Mannequin
             if (model)
                 foreach (Transform tr in model.GetComponentsInChildren<Transform>(true))
                     if (Array.IndexOf(ModelLayout.Parts, tr.name) >= 0)
-                        J[tr.name] = tr;
+                        joints[tr.name] = tr;
             HeavyImpact hi = erb.GetComponent<HeavyImpact>();
             if (hi) hi.ai = this;
             EnemyStateSpawn sp = GetComponent<EnemyStateSpawn>();
@@ -100,7 +100,7 @@ namespace Mannequin
                                & ~LayerMask.GetMask("Player", "PhysGrabObject", "Enemy");
             // Perception reads the head, torso and shin_l joints directly, so fewer than 15 joints
             // disables the behaviour entirely.
-            ready = model && erb && J.Count >= 15;
+            ready = model && erb && joints.Count >= 15;
             if (!ready) Plugin.Log.LogError("MannequinAI: hierarchy incomplete, behaviour disabled.");
             All.Add(this);
         }
@@ -116,7 +116,7 @@ namespace Mannequin
         void Update()
         {
             if (!ready) return;
-            t += Time.deltaTime;
+            age += Time.deltaTime;
             bool grabbed = Grabbed();
             if (wasGrabbed && !grabbed)
             {
@@ -283,9 +283,9 @@ namespace Mannequin
         {
             float range = Plugin.CfgViewRange.Value;
             float cosA = Mathf.Cos(Plugin.CfgViewAngle.Value * Mathf.Deg2Rad);
-            Vector3 head = J["head"].position + Vector3.up * 0.1f;
-            Vector3 torso = J["torso"].position + Vector3.up * 0.25f;
-            Vector3 feet = J["shin_l"].position;
+            Vector3 head = joints["head"].position + Vector3.up * 0.1f;
+            Vector3 torso = joints["torso"].position + Vector3.up * 0.25f;
+            Vector3 feet = joints["shin_l"].position;
             // With the head off, the torso stands in for it.
             if (broken >= 3) head = torso;
             foreach (PlayerAvatar p in U.Players())
@@ -649,7 +649,7 @@ namespace Mannequin
         {
             for (int i = 0; i < LimbOrder.Length; i++)
             {
-                if (!J.TryGetValue(LimbOrder[i], out Transform tr)) continue;
+                if (!joints.TryGetValue(LimbOrder[i], out Transform tr)) continue;
                 // Limbs drop only up to the smaller of the synced count, the limb list and the
                 // configured hits to break. With two hits needed, the head never comes off,
                 // because the second hit kills it.
@@ -664,30 +664,30 @@ namespace Mannequin
 
         void DropLimb(Transform limb)
         {
-            GameObject far = new GameObject("Mannequin Limb");
-            far.transform.SetPositionAndRotation(limb.position, limb.rotation);
+            GameObject piece = new GameObject("Mannequin Limb");
+            piece.transform.SetPositionAndRotation(limb.position, limb.rotation);
             foreach (MeshFilter mf in limb.GetComponentsInChildren<MeshFilter>(false))
             {
                 GameObject p = new GameObject(mf.name);
-                p.transform.SetParent(far.transform, true);
+                p.transform.SetParent(piece.transform, true);
                 p.transform.SetPositionAndRotation(mf.transform.position, mf.transform.rotation);
                 p.AddComponent<MeshFilter>().sharedMesh = mf.sharedMesh;
                 p.AddComponent<MeshRenderer>().sharedMaterials = mf.GetComponent<MeshRenderer>().sharedMaterials;
             }
             // The head capsule sits above its pivot and the arm capsules hang below theirs.
-            CapsuleCollider col = far.AddComponent<CapsuleCollider>();
+            CapsuleCollider col = piece.AddComponent<CapsuleCollider>();
             col.direction = 1;
             col.radius = 0.06f;
             col.height = limb.name == "head" ? 0.3f : 0.6f;
             col.center = new Vector3(0f, limb.name == "head" ? 0.12f : -0.28f, 0f);
-            Rigidbody rb = far.AddComponent<Rigidbody>();
+            Rigidbody rb = piece.AddComponent<Rigidbody>();
             rb.mass = 2f;
             // A dropped piece starts with the body's velocity, then gets pushed outward and up.
             rb.linearVelocity = erb.rb ? erb.rb.linearVelocity : Vector3.zero;
             rb.AddForce((limb.position - erb.transform.position).normalized * 2f + Vector3.up * 1.5f, ForceMode.VelocityChange);
             rb.AddTorque(UnityEngine.Random.insideUnitSphere * 6f, ForceMode.VelocityChange);
             // Dropped pieces are removed after 25 s.
-            U.DestroyLater(far, 25f);
+            U.DestroyLater(piece, 25f);
         }
 
         // ------------------------------------------------------------------
@@ -747,7 +747,7 @@ namespace Mannequin
             }
             // Scatter what is still on it.
             foreach (string n in new[] { "upperarm_l", "upperarm_r", "head", "thigh_l", "thigh_r" })
-                if (J.TryGetValue(n, out Transform tr) && tr.gameObject.activeSelf) DropLimb(tr);
+                if (joints.TryGetValue(n, out Transform tr) && tr.gameObject.activeSelf) DropLimb(tr);
             // Only the master despawns.
             if (U.Master) enemy.EnemyParent.Despawn();
         }
@@ -856,7 +856,7 @@ namespace Mannequin
             }
 
             foreach (KeyValuePair<string, Vector3> kv in pose)
-                if (J.TryGetValue(kv.Key, out Transform tr))
+                if (joints.TryGetValue(kv.Key, out Transform tr))
                     tr.localRotation = Quaternion.Euler(kv.Value);
             model.localPosition = new Vector3(0f, -0.5f + bob, 0f);
         }
