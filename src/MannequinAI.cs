@@ -236,10 +236,10 @@ namespace Mannequin
                     { SetState(State.Strike); break; }
                     // Closer than 3 m yet unable to land a strike for more than 3 s in a row means
                     // the prey is out of reach, for example on a ledge.
-                    if (U.Flat(target.transform.position - erb.transform.position).magnitude < 3f
+                    if (U.Flat(target.transform.position - erb.transform.position).magnitude < Reach.UnreachableNear
                         && !CanHit(target, Plugin.CfgAttackRange.Value)) unreachT += dt;
                     else unreachT = 0f;
-                    if (unreachT > 3f) { unreachT = 0f; Plugin.Log.LogInfo("[Mannequin] Can't reach " + target.playerName + ": loses interest."); SetState(State.Bored); break; }
+                    if (unreachT > Reach.UnreachableTime) { unreachT = 0f; Plugin.Log.LogInfo("[Mannequin] Can't reach " + target.playerName + ": loses interest."); SetState(State.Bored); break; }
                     break;
                 }
 
@@ -858,7 +858,7 @@ namespace Mannequin
             foreach (KeyValuePair<string, Vector3> kv in pose)
                 if (joints.TryGetValue(kv.Key, out Transform tr))
                     tr.localRotation = Quaternion.Euler(kv.Value);
-            model.localPosition = new Vector3(0f, -0.5f + bob, 0f);
+            model.localPosition = new Vector3(0f, -Shell.RigidbodyHeight + bob, 0f);
         }
     }
 }

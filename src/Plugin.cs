@@ -104,7 +104,7 @@ public class Plugin : BaseUnityPlugin
         CfgPoolWeight = Config.Bind("Spawn", "PoolWeight", 100,
             new ConfigDescription("Weight in the game's normal monster draw: it takes the place of a vanilla pick, never adds one. 100 = as likely as a standard vanilla monster, 0 = never drawn. Needs a restart.",
                 new AcceptableValueRange<int>(0, 300)));
-        CfgDifficulty = Config.Bind("Spawn", "DifficultyTier", 3, new ConfigDescription("Enemy tier (1-3): size of the orb it drops. Needs a restart.", new AcceptableValueRange<int>(1, 3)));
+        CfgDifficulty = Config.Bind("Spawn", "DifficultyTier", DefaultTier, new ConfigDescription("Enemy tier (1-3): size of the orb it drops. Needs a restart.", new AcceptableValueRange<int>(1, 3)));
         CfgDebugSpawn = Config.Bind("Debug", "EnableSpawnKey", false, "Host only: the key brings the Mannequin 4 m in front of you (or spawns it).");
         CfgDebugSpawnKey = Config.Bind("Debug", "SpawnKey", DefaultKey, "Debug spawn key.");
         // The HeavyImpact statics are copied once here; config edits made after load don't reach

@@ -83,7 +83,7 @@ namespace Mannequin
             root.SetParent(shell.Visuals, false);
             // The exported mesh is in model space with the feet at y = 0; the visuals root hangs
             // 0.5 m above the body's root, hence the counter-offset.
-            root.localPosition = new Vector3(0f, -0.5f, 0f);
+            root.localPosition = new Vector3(0f, -Shell.RigidbodyHeight, 0f);
             Kit.Build(root, Parts);
 
             // Health effects act on the jointed model.
