@@ -23,7 +23,7 @@ namespace Mannequin
         {
             if (list == null) return 0;
             // Matches by reference or by name, so copies with the same name are also removed.
-            return list.RemoveAll(s => (UnityEngine.Object)s == (UnityEngine.Object)Plugin.Setup || (s != null && s.name == n));
+            return list.RemoveAll(s => s == Plugin.Setup || (s != null && s.name == n));
         }
     }
 }

@@ -108,8 +108,7 @@ namespace Mannequin
         /// Linecast for occlusion only, the hit is discarded.
         public static bool Blocked(Vector3 a, Vector3 b, int mask)
         {
-            RaycastHit hit;
-            return Linecast(a, b, mask, out hit);
+            return Linecast(a, b, mask, out _);
         }
 
         public static bool Raycast(Vector3 o, Vector3 dir, float max, int mask, out RaycastHit hit)

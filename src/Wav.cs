@@ -31,7 +31,7 @@ namespace Mannequin
             int samples = dataLen / 2;
             var floats = new float[samples];
             for (int i = 0; i < samples; i++)
-                floats[i] = (float)BitConverter.ToInt16(data, dataStart + i * 2) / 32768f;
+                floats[i] = BitConverter.ToInt16(data, dataStart + i * 2) / 32768f;
             var clip = AudioClip.Create(clipName, samples / ch, ch, rate, false);
             clip.SetData(floats, 0);
             clip.hideFlags = HideFlags.DontUnloadUnusedAsset;
