@@ -20,9 +20,6 @@ namespace Mannequin.Tests
             return ai;
         }
 
-        private static void Hit(MannequinAI ai, Collider by, float speed) =>
-            Body(ai).gameObject.SendMessage("OnCollisionEnter", new Collision(by, Vector3.forward * speed, Body(ai).position));
-
         private static bool Shown(MannequinAI ai, string limb) => Joint(ai, limb).gameObject.activeSelf;
         private static int Pieces() => Engine.Find("Mannequin Limb").Length;
 

@@ -21,9 +21,6 @@ namespace Mannequin.Tests
             return Spawn(new Vector3(0f, 0f, -8f));
         }
 
-        private static void Slam(MannequinAI ai) =>
-            Body(ai).gameObject.SendMessage("OnCollisionEnter", new Collision(Prop(3f), Vector3.forward * 5f));
-
         private static void Deliver(MannequinAI to, string method, params object[] args) =>
             PhotonNetwork.Receive(to.GetComponent<PhotonView>(), method, args, HostPeer);
 
@@ -32,7 +29,7 @@ namespace Mannequin.Tests
         {
             var host = Multiplayer();
             Run(2.5f);
-            Slam(host);
+            Hit(host, Prop(3f), 5f);
             var states = PhotonNetwork.Sent.Where(m => m.method == "MannequinStateRPC").ToList();
             Assert.All(states, m => Assert.Equal(RpcTarget.Others, m.target));
             Assert.Equal(new object[] { (int)MannequinAI.State.Hunt, player.photonView.ViewID, 1 }, states.Last().args);
@@ -81,7 +78,7 @@ namespace Mannequin.Tests
             Level();
             var ai = Spawn(new Vector3(0f, 0f, 8f));
             Run(2.5f);
-            Slam(ai);
+            Hit(ai, Prop(3f), 5f);
             Assert.Contains(Sound.Played, p => p.sound == Sounds.Crack);
             Assert.Empty(PhotonNetwork.Sent);
         }

@@ -81,6 +81,10 @@ namespace Mannequin.Tests
             return go.AddComponent<BoxCollider>();
         }
 
+        // Something strikes the Mannequin's body at that speed, as the physics engine reports it.
+        protected static void Hit(MannequinAI ai, Collider by, float speed) =>
+            Body(ai).gameObject.SendMessage("OnCollisionEnter", new Collision(by, Vector3.forward * speed, Body(ai).position));
+
         protected static void Stand(PlayerAvatar p, Vector3 at, Vector3 facing)
         {
             p.transform.position = at;
